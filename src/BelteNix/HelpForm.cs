@@ -120,6 +120,11 @@ namespace BelteNix
 			AutoSizeMode = AutoSizeMode.GrowAndShrink;
 		}
 
+		/// <summary>
+		/// Mono's Windows Forms has no Control.LogicalToDeviceUnits, so this form's calls scale here.
+		/// </summary>
+		private new int LogicalToDeviceUnits(int value) => Dpi.Scale(value);
+
 		private Control BuildRows()
 		{
 			TableLayoutPanel t = new TableLayoutPanel

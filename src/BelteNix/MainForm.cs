@@ -187,7 +187,8 @@ namespace BelteNix
             // Layout also runs on handle creation and DPI change, because the measured text widths
             // depend on the final font and scale.
             holder.HandleCreated += Lay;
-            holder.DpiChangedAfterParent += Lay;
+            // Looked up by name, because Mono's Windows Forms has no DpiChangedAfterParent.
+            typeof(Control).GetEvent("DpiChangedAfterParent")?.AddEventHandler(holder, new EventHandler(Lay));
 
             _tips.SetToolTip(_btnAnalyze, "Look at every ticked item and add up what is there. Deletes nothing");
             _tips.SetToolTip(_btnClean, "Delete what the table found. You get one confirmation first");
@@ -229,7 +230,7 @@ namespace BelteNix
         /// <summary>
         /// Layout numbers are in 96-DPI logical units and are converted to device pixels here.
         /// </summary>
-        int Scale(int value) => LogicalToDeviceUnits(value);
+        int Scale(int value) => Dpi.Scale(value);
 
         Control BuildList()
         {
@@ -307,7 +308,10 @@ namespace BelteNix
             var signature = new LinkLabel
             {
                 Text = Copyright,
-                Dock = DockStyle.Fill,
+                // Docked right at its own width: Mono's LinkLabel draws nothing when it
+                // right-aligns its text in a wider box.
+                Dock = DockStyle.Right,
+                AutoSize = true,
                 TextAlign = ContentAlignment.MiddleRight,
                 Font = small,
                 // Every link state is held at the footer grey on purpose.
@@ -537,7 +541,7 @@ namespace BelteNix
                     int files = results.Sum(r => r.Files);
                     // Clean is offered when files were found, or when an item of a special kind
                     // reports bytes without a file count.
-                    _btnClean.Enabled = files > 0 || results.Any(r => r.Item.Special != Special.None && r.Bytes > 0);
+                    _btnClean.Enabled = files > 0 || results.Any(r => r.Item.Special != SpecialAction.Files && r.Bytes > 0);
                     _btnReport.Enabled = results.Count > 0;
                     _lblStatus.Text = $"Found {Format.Size(bytes)} in {files:N0} file(s).";
                     Log($"Scan finished: {Format.Size(bytes)} in {files:N0} file(s) across {results.Count} item(s).");

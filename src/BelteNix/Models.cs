@@ -82,6 +82,8 @@ internal sealed class ScanResult
     /// A group of zero-byte files still counts as something to show.
     /// </summary>
     public bool HasAnything => Files > 0 || Bytes > 0;
+    /// <summary>A special item such as the Recycle Bin, not a folder group.</summary>
+    public bool IsSpecial => Item.Special != SpecialAction.Files;
 }
 
 internal sealed class CleanOutcome
@@ -91,5 +93,7 @@ internal sealed class CleanOutcome
     public int Files { get; set; }
     /// <summary>Files in use or access denied - left in place, not passed off as a success.</summary>
     public int Locked { get; set; }
+    /// <summary>Files whose removal failed for another reason; the messages are in Errors.</summary>
+    public int Failed { get; set; }
     public List<string> Errors { get; } = [];
 }

@@ -13,7 +13,7 @@ namespace BelteNix
     /// file. A report is produced for handing to someone, so it must not depend on the
     /// program still being installed, on a font server, or on anything but its own file.
     /// </summary>
-    public static class ReportBuilder
+    internal static class ReportBuilder
     {
         /// <summary>
         /// results is re-sorted by group then name, ignoring case. The cleaned list keeps its own
