@@ -586,7 +586,7 @@ namespace BelteNix
 
             _ = Task.Run(() =>
             {
-                try { return (Outcomes: sweeper.Clean(chosen, token), Error: (string?)null, Cancelled: false); }
+                try { return (Outcomes: sweeper.Clean(chosen, token), Error: (string?)null, Cancelled: token.IsCancellationRequested); }
                 catch (OperationCanceledException) { return (Outcomes: new List<CleanOutcome>(), Error: (string?)null, Cancelled: true); }
                 catch (Exception ex) { return (Outcomes: new List<CleanOutcome>(), Error: ex.Message, Cancelled: false); }
             }).ContinueWith(task =>
