@@ -832,11 +832,11 @@ namespace BelteNix
         {
             try
             {
-                Process.Start(new ProcessStartInfo("https://www.soltavex.example") { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(AppInfo.Website) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
-                Log("Could not open https://www.soltavex.example: " + ex.Message);
+                Log("Could not open " + AppInfo.Website + ": " + ex.Message);
             }
         }
 
