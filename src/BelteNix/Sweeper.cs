@@ -94,12 +94,13 @@ internal sealed class Sweeper
                 // What cannot be read cannot be removed either: it stays, like a file in use.
                 foreach (var file in Matching(item, token, () => outcome.Locked++))
                 {
+                    long length = file.Length;
                     try
                     {
                         if (_recycle) SendToRecycleBin(file.FullName);
                         else file.Delete();
                         outcome.Files++;
-                        outcome.Bytes += file.Length;
+                        outcome.Bytes += length;
                     }
                     catch (Exception ex) when (InUse(ex)) { outcome.Locked++; }
                     catch (Exception ex) { outcome.Failed++; outcome.Errors.Add(ex.Message); }
