@@ -90,7 +90,7 @@ public class MainFormTests
     public void Only_files_older_than_the_set_days_are_counted_and_deleted()
     {
         using var profile = new Profile().WithBrowserAndDiscord();
-        string old = Profile.Write(Path.Combine(profile.Discord, "old"), 4000, daysOld: 40);
+        Profile.Write(Path.Combine(profile.Discord, "old"), 4000, daysOld: 40);
         using var form = Ui.Open();
         Ui.Field<NumericUpDown>(form, "_days").Value = 30;
         Ui.TickOnly(form, "app.discord");

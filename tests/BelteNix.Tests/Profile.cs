@@ -44,12 +44,11 @@ internal sealed class Profile : IDisposable
         return this;
     }
 
-    public static string Write(string path, int size, int daysOld = 0)
+    public static void Write(string path, int size, int daysOld = 0)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, new byte[size]);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddDays(-daysOld));
-        return path;
     }
 
     public void Dispose()
@@ -92,13 +91,13 @@ internal static class Ui
         foreach (var id in ids) Row(form, id).Checked = true;
     }
 
-    /// <summary>Pumps the window's messages until done holds.</summary>
-    public static void Until(Func<bool> done, int seconds = 30)
+    /// <summary>Pumps the window's messages until done holds, for 30 seconds at most.</summary>
+    public static void Until(Func<bool> done)
     {
         var clock = Stopwatch.StartNew();
         while (!done())
         {
-            if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException();
+            if (clock.Elapsed.TotalSeconds > 30) throw new TimeoutException();
             Application.DoEvents();
             Thread.Sleep(10);
         }
