@@ -52,7 +52,7 @@ namespace BelteNix
             if (found > 0)
             {
                 sb.AppendLine("<section class=\"summary\">");
-                sb.AppendLine(Stat("Freed", Format.Size(found)));
+                sb.AppendLine(Stat("Found", Format.Size(found)));
                 sb.AppendLine(Stat("Files", files.ToString("N0")));
                 sb.AppendLine(Stat("Items", rows.Length.ToString()));
                 sb.AppendLine("</section>");

@@ -92,6 +92,7 @@ public class SweeperTests
         var cleaned = sweeper.Clean(items, default);
 
         string html = ReportBuilder.Build(scan, cleaned, DateTime.Now, 0, false);
+        Assert.Contains("<div class=\"stat-label\">Found</div><div class=\"stat-value\">2 kB</div>", html);
         Assert.Contains("<h2>What the scan found</h2>", html);
         Assert.Contains("<td class=\"ink-muted\">test files (empty already)</td>", html);
         Assert.Contains("<h2>What the clean removed</h2>", html);
