@@ -696,7 +696,7 @@ namespace BelteNix
         void Throttle(Sweeper sweeper, string verb)
         {
             var clock = Stopwatch.StartNew();
-            long lastPaint = long.MinValue;
+            long lastPaint = -150;
             sweeper.Progressed += progress =>
             {
                 long elapsed = clock.ElapsedMilliseconds;
